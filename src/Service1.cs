@@ -173,10 +173,11 @@ namespace OCRR_Engine
                 var process = new Process { StartInfo = startInfo };
                 process.Start();
 
-                // Reading stdout fully before stderr can stall if the script fills the stderr pipe
-                // buffer while stdout is still open.
+                // stderr is read asynchronously while stdout is read to its end, so the script
+                // cannot stall on a full stderr pipe.
+                var errorTask = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorTask.Result;
 
                 process.WaitForExit();               
 
