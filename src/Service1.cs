@@ -52,7 +52,7 @@ namespace OCRR_Engine
             WriteToFile("ReadIniFile Mehod Called");
             // Each line splits on '=' and everything after the first '=' is rejoined, so
             // "python=C:\a=b" gives key "python" and value "C:\a=b". A line with no '=' gives an
-            // empty value, and a repeated key makes ToDictionary throw.
+            // empty value, and a repeated key keeps its first value.
             var dictionary = File.ReadLines(fileName)
                 .Select(s => s.Split('='))
                 .Select(s => new
@@ -64,6 +64,7 @@ namespace OCRR_Engine
                         n = n
                     }).Where(o => o.n > 0).Select(o => o.o))
                 })
+                .GroupBy(o => o.key).Select(g => g.First())
                 .ToDictionary(o => o.key.ToString(), o => o.value.ToString());
 
             return dictionary;
