@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 // Each test changes the working directory, so none may run beside another.
@@ -80,7 +79,9 @@ namespace OCRR_Engine.Tests
         public void EngineWritingMuchToStderrEndsAndIsLogged()
         {
             File.WriteAllText(Script, "import sys; sys.stderr.write('w' * 100000); print('done')");
-            Assert.True(Task.Run(() => Tick()).Wait(20000));
+            var tick = new Thread(Tick);
+            tick.Start();
+            Assert.True(tick.Join(20000));
             Assert.Contains("run_cmd Output:done", LogText);
             Assert.Contains("run_cmd Error:" + new string('w', 100000), LogText);
             Assert.Empty(Process.GetProcessesByName("python"));
