@@ -20,6 +20,7 @@ namespace OCRR_Engine.Tests
         const string Script = "C:\\Program Files (x86)\\OCRR\\ocrr_engine.py";
         const string Log = "C:\\Program Files (x86)\\OCRR\\logs\\ServiceLog.txt";
         readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        static readonly string interpreter = Process.Start(new ProcessStartInfo("python3", "-c \"import os, sys; print(os.path.realpath(sys.executable))\"") { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd().Trim();
         readonly string python;
         readonly Service1 service = new Service1();
 
@@ -27,8 +28,7 @@ namespace OCRR_Engine.Tests
         {
             Environment.CurrentDirectory = folder;
             python = Path.Combine(folder, "python");
-            var find = Process.Start(new ProcessStartInfo("python3", "-c \"import os, sys; print(os.path.realpath(sys.executable))\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            File.Copy(find.StandardOutput.ReadToEnd().Trim(), python);
+            File.Copy(interpreter, python);
             File.WriteAllText(Ini, "python=" + python);
         }
 
