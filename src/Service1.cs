@@ -222,14 +222,21 @@ namespace OCRR_Engine
                 timer.Stop();
                 WriteToFile("Timer Stoped on OnStop Method ");
                 WriteToFile("Kill All Python Method is called.");
-                // Ends every process named "python", including ones this service did not start.
+                // Ends every process named "python", including ones this service did not start; one
+                // that has exited since it was listed is passed over.
                 Process[] processes = Process.GetProcessesByName("python");
 
                 if (processes.Length > 0)
                 {
                     foreach (Process process in processes)
                     {
-                        process.Kill();
+                        try
+                        {
+                            process.Kill();
+                        }
+                        catch (Exception) when (process.HasExited)
+                        {
+                        }
                     }
                 }
 

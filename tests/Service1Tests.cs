@@ -67,6 +67,18 @@ namespace OCRR_Engine.Tests
         }
 
         [Fact]
+        public void StopPassesOverPythonThatExitedSinceItWasListed()
+        {
+            var exiting = Process.Start("bash", "-c \"until [ -e stop ]; do ./python -c pass & ./python -c pass; wait; done\"");
+            for (int i = 0; i < 1500; i++)
+                Call("OnStop");
+            File.WriteAllText("stop", "");
+            exiting.WaitForExit();
+            Assert.Contains("Kill All Python Method is end.", LogText);
+            Assert.DoesNotContain("OnStop Method exception", LogText);
+        }
+
+        [Fact]
         public void TickWithNoPythonRunsEngineWithIniInterpreterAndLogsItsOutput()
         {
             File.WriteAllText(Script, "import sys; print(sys.executable); sys.stderr.write('engine error')");
