@@ -26,8 +26,8 @@ namespace OCRR_Engine
                 // Interval is in milliseconds, so 30000 gives one check every 30 seconds; the
                 // first check fires one interval after start, not immediately.
                 timer.Interval = 30000;
-                // Setting Enabled here starts the timer in the constructor, before OnStart runs.
-                timer.Enabled = true;
+                // The timer stays off until OnStart starts it.
+                timer.Enabled = false;
                 timer.Elapsed += Timer_Elapsed;
             }
             catch (Exception ex)
@@ -110,6 +110,7 @@ namespace OCRR_Engine
             }
             catch (Exception ex)
             {
+                WriteToFile("GetPythonPath Method Exception :- " + ex.Message.ToString());
                 return string.Empty;
             }
         }
@@ -142,6 +143,10 @@ namespace OCRR_Engine
                 else
                 {
                     WriteToFile("Python is Already running" + processes.Length.ToString());
+                    foreach (Process process in processes)
+                    {
+                        process.Dispose();
+                    }
                 }
             }
             catch (Exception ex)
@@ -181,6 +186,7 @@ namespace OCRR_Engine
                 string error = errorTask.Result;
 
                 process.WaitForExit();               
+                process.Close();
 
                 WriteToFile("run_cmd Output:" + output);
                 WriteToFile("run_cmd Error:" + error);
