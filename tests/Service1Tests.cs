@@ -48,8 +48,6 @@ namespace OCRR_Engine.Tests
         [Fact]
         public void MonoServiceStartsTicksWhilePythonRunsAndStops()
         {
-            Call("OnStop"); // from here on only the hosted service ticks and logs
-            File.Delete(Log);
             File.WriteAllText(Script, "open('engine-ran', 'w')");
             var running = Process.Start(python, "-c \"import time; time.sleep(120)\"");
             var host = Process.Start("mono-service", $"--no-daemon -d:{folder} -l:{folder}/lock {typeof(Service1).Assembly.Location}");
