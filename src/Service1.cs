@@ -65,7 +65,7 @@ namespace OCRR_Engine
                     }).Where(o => o.n > 0).Select(o => o.o))
                 })
                 .GroupBy(o => o.key).Select(g => g.First())
-                .ToDictionary(o => o.key.ToString(), o => o.value.ToString());
+                .ToDictionary(o => o.key, o => o.value);
 
             return dictionary;
         }
@@ -92,7 +92,7 @@ namespace OCRR_Engine
                     // "python " will not match.
                     if (dictionary.ContainsKey("python"))
                     {
-                        pythonPath = Convert.ToString(dictionary["python"]);
+                        pythonPath = dictionary["python"];
                         WriteToFile("GetPythonPath method return python path :- " + pythonPath);
 
                     }
@@ -110,7 +110,7 @@ namespace OCRR_Engine
             }
             catch (Exception ex)
             {
-                WriteToFile("GetPythonPath Method Exception :- " + ex.Message.ToString());
+                WriteToFile("GetPythonPath Method Exception :- " + ex.Message);
                 return string.Empty;
             }
         }
@@ -142,7 +142,7 @@ namespace OCRR_Engine
                 }
                 else
                 {
-                    WriteToFile("Python is Already running" + processes.Length.ToString());
+                    WriteToFile("Python is Already running" + processes.Length);
                     foreach (Process process in processes)
                     {
                         process.Dispose();
@@ -151,7 +151,7 @@ namespace OCRR_Engine
             }
             catch (Exception ex)
             {
-                WriteToFile("Timer_Elapsed Method Exception :- " + ex.Message.ToString());
+                WriteToFile("Timer_Elapsed Method Exception :- " + ex.Message);
             }
         }
 
@@ -193,7 +193,7 @@ namespace OCRR_Engine
             }
             catch (Exception ex)
             {
-                WriteToFile("run_cmd exception :-  " + ex.Message.ToString());
+                WriteToFile("run_cmd exception :-  " + ex.Message);
             }
         }
 
@@ -210,9 +210,7 @@ namespace OCRR_Engine
                     string path = "C:\\Program Files (x86)\\OCRR\\logs\\ServiceLog.txt";
                     using (StreamWriter writer = new StreamWriter(path, true))
                     {
-                        // The format string produced by ToString has no placeholders, so the extra
-                        // DateTime argument has no effect.
-                        writer.WriteLine(string.Format(DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt"), DateTime.Now) + "               " + text);
+                        writer.WriteLine(DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt") + "               " + text);
                         writer.Close();
                     }
                 }
@@ -250,7 +248,7 @@ namespace OCRR_Engine
             }
             catch (Exception ex)
             {
-                WriteToFile("OnStop Method exception: -" + ex.Message.ToString());
+                WriteToFile("OnStop Method exception: -" + ex.Message);
             }
         }
         #region Protected Methods
