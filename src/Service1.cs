@@ -30,7 +30,7 @@ namespace OCRR_Engine
                 timer.Enabled = false;
                 timer.Elapsed += Timer_Elapsed;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -42,7 +42,7 @@ namespace OCRR_Engine
                 timer.Start();
                 WriteToFile("timer Start on OnStart Method");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -215,7 +215,7 @@ namespace OCRR_Engine
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
