@@ -80,13 +80,13 @@ namespace OCRR_Engine
             {
                 string pythonPath = string.Empty;
 
-                string str = "C:\\Program Files (x86)\\OCRR\\config\\configuration.ini";
+                string iniPath = "C:\\Program Files (x86)\\OCRR\\config\\configuration.ini";
 
-                bool isFileExist = File.Exists(str);
+                bool isFileExist = File.Exists(iniPath);
                 if (isFileExist)
                 {
 
-                    Dictionary<string, string> dictionary = ReadIniFile(str);
+                    Dictionary<string, string> dictionary = ReadIniFile(iniPath);
                     WriteToFile("ReadIniFile Mehod end");
                     // Key lookup is case-sensitive and keys are not trimmed, so "Python" or
                     // "python " will not match.
@@ -104,7 +104,7 @@ namespace OCRR_Engine
                 }
                 else
                 {
-                    WriteToFile("Ini file was not exist on Path :- " + str);
+                    WriteToFile("Ini file was not exist on Path :- " + iniPath);
                 }
                 return pythonPath;
             }
